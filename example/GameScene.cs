@@ -83,7 +83,9 @@ namespace ProceduralLensFlares.Example
             s.SunFlare.settingsV1 = new SunFlare.SettingsV1 { assetPath = "Scatterer/sunflares/stock", flareColor = new Color(1f, 0.8f, 0.6f, 0.7f) };
             foreach (string file in new[] { "sunFlare", "sunSpikes", "Ghost1", "Ghost2", "Ghost3" })
             {
-                s.SunFlare.texturesDictionary["GameData/Scatterer/sunflares/stock/" + file + ".png"] = new Texture2D(8, 8) { name = file };
+                Texture2D tex = new Texture2D(8, 8) { name = file };
+                s.SunFlare.texturesDictionary["GameData/Scatterer/sunflares/stock/" + file + ".png"] = tex;
+                s.SunFlareMaterial.SetTexture(file.StartsWith("Ghost") ? "sun" + file : file, tex);
             }
 
             s.Vessel = new GameObject("Vessel").AddComponent<Vessel>();

@@ -204,6 +204,7 @@ namespace ProceduralLensFlares
 
         public void MarkDirty()
         {
+            _lastScanTime = -10f;
         }
 
         public void RescanLoadedVessels()
