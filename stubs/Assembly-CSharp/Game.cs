@@ -238,8 +238,6 @@ namespace KSP.UI.Screens
         /// </summary>
         public bool IsPressed { get; private set; }
 
-        public Texture Icon { get; internal set; }
-
         public void SetTrue(bool makeCall = true)
         {
             IsPressed = true;
@@ -277,7 +275,7 @@ namespace KSP.UI.Screens
 
         public ApplicationLauncherButton AddModApplication(Action onTrue, Action onFalse, Action onHover, Action onHoverOut, Action onEnable, Action onDisable, AppScenes visibleInScenes, Texture texture)
         {
-            ApplicationLauncherButton button = new ApplicationLauncherButton { OnTrue = onTrue, OnFalse = onFalse, Icon = texture };
+            ApplicationLauncherButton button = new ApplicationLauncherButton { OnTrue = onTrue, OnFalse = onFalse };
             Buttons.Add(button);
             return button;
         }

@@ -14,7 +14,6 @@ public struct Vector3d
     }
 
     public static Vector3d operator -(Vector3d a, Vector3d b) { return new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z); }
-    public static Vector3d operator +(Vector3d a, Vector3d b) { return new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z); }
     public static implicit operator Vector3(Vector3d v) { return new Vector3((float)v.x, (float)v.y, (float)v.z); }
     public static implicit operator Vector3d(Vector3 v) { return new Vector3d(v.x, v.y, v.z); }
 }

@@ -96,8 +96,6 @@ namespace UnityEngine
 
     public class MaterialPropertyBlock : PropertyValues
     {
-        public bool isEmpty { get { return Values.Count == 0; } }
-
         public void Clear()
         {
             Values.Clear();
@@ -351,10 +349,7 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear)
         {
             Allocate(width, height);
-            this.format = format;
         }
-
-        public TextureFormat format { get; private set; }
 
         public static Texture2D whiteTexture
         {

@@ -121,8 +121,6 @@ namespace UnityEngine
         private readonly List<Component> _components = new List<Component>();
         private bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -311,7 +309,6 @@ namespace UnityEngine
         public Transform parent
         {
             get { return _parent; }
-            set { SetParent(value, true); }
         }
 
         /// <summary>
