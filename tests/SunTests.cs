@@ -137,10 +137,12 @@ namespace ProceduralLensFlares.Tests
                     other.screenMesh = new Mesh { name = "screen" + rendering };
                     other.flareRendering = rendering;
                 }
+                new Material(Shader.Find("Scatterer/sunFlare")) { name = "loadedWithoutOwner" };
             });
 
             CommandBuffer sun = s.FlightCamera.GetCommandBuffers(CameraEvent.AfterForwardAlpha).Single();
 
+            Assert.Equal(4, Play.Controller.WorldPolisher.HookedSunflareCount);
             Assert.Equal("ProceduralLensFlares_SunFlight", sun.name);
             Assert.Equal(new[] { "DrawMesh SunFlareScreenMesh with sunFlare", "DrawMesh screenTrue with sunFlareTrue" }, sun.Entries.Where(e => e.StartsWith("DrawMesh")));
             Assert.Contains("Blit _PLF_SunCapture -> CameraTarget pass 16", sun.Entries);
