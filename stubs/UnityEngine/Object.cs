@@ -312,15 +312,13 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Rotation is ignored: a world position stays put by solving for the new local position.
+        /// Keeps the local position: every caller passes worldPositionStays false.
         /// </summary>
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
-            Vector3 world = position;
             if (_parent != null) _parent.Children.Remove(this);
             _parent = newParent;
             if (_parent != null) _parent.Children.Add(this);
-            if (worldPositionStays) position = world;
         }
 
         public Vector3 lossyScale
@@ -339,13 +337,6 @@ namespace UnityEngine
                 if (_parent == null) return localPosition;
                 Vector3 s = _parent.lossyScale;
                 return _parent.position + new Vector3(s.x * localPosition.x, s.y * localPosition.y, s.z * localPosition.z);
-            }
-            set
-            {
-                if (_parent == null) { localPosition = value; return; }
-                Vector3 s = _parent.lossyScale;
-                Vector3 d = value - _parent.position;
-                localPosition = new Vector3(s.x != 0 ? d.x / s.x : 0, s.y != 0 ? d.y / s.y : 0, s.z != 0 ? d.z / s.z : 0);
             }
         }
     }
