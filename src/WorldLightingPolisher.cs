@@ -1493,12 +1493,13 @@ namespace ProceduralLensFlares
                     if (!string.IsNullOrEmpty(h.Ghost3Prop))
                         h.Mat.SetTexture(h.Ghost3Prop, (suppressGhosts || h.OrigGhost3 == null) ? clearTex : h.OrigGhost3);
 
-                    // The RGB of flareColor is set to white so the tint baked into the generated
-                    // textures is not multiplied again. The original w is kept. Without a recorded
-                    // flareColor the property is left alone, and restore then does not touch it
-                    // either.
-                    if (!isHDR && h.HasFlareColor)
-                        h.Mat.SetVector("flareColor", new Vector4(1f, 1f, 1f, h.OrigFlareColor.w));
+                    // Without HDR the RGB of flareColor is set to white so the tint baked into the
+                    // generated textures is not multiplied again, and the original w is kept. Under
+                    // HDR the material gets its original flareColor back, since the camera hook
+                    // whitens it per draw. Without a recorded flareColor the property is left
+                    // alone, and restore then does not touch it either.
+                    if (h.HasFlareColor)
+                        h.Mat.SetVector("flareColor", isHDR ? h.OrigFlareColor : new Vector4(1f, 1f, 1f, h.OrigFlareColor.w));
 
                     // The material is left overridden until the override setting is turned off.
                     // The restore below then runs once, on the first apply after that.

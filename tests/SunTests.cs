@@ -66,6 +66,7 @@ namespace ProceduralLensFlares.Tests
             Play.Frames(1, 0.5f);
             Assert.Equal("PLF_ClearBlackTex", s.SunFlareMaterial.GetTexture("sunFlare").name);
             Assert.Equal("PLF_ClearBlackTex", s.SunFlareMaterial.GetTexture("sunSpikes").name);
+            Assert.Equal(new Vector4(1f, 0.8f, 0.6f, 0.7f), s.SunFlareMaterial.GetVector("flareColor"));
         }
 
         [Theory]
