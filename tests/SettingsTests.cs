@@ -79,6 +79,21 @@ namespace ProceduralLensFlares.Tests
         }
 
         [Fact]
+        public void ReloadPutsAWindowOffTheScreenAtTheClampedPosition()
+        {
+            Play.Start();
+            Play.AltF8();
+            File.WriteAllText(Play.SettingsPath, "PROCEDURAL_LENS_FLARES\n{\n\tWindowX = 2500\n\tWindowY = -40\n}\n");
+
+            Play.Click("Reload");
+            Play.Click("Save .cfg");
+
+            string saved = File.ReadAllText(Play.SettingsPath);
+            Assert.Contains("WindowX = 1800", saved);
+            Assert.Contains("WindowY = 0", saved);
+        }
+
+        [Fact]
         public void ReloadWithoutAFileSaysNoneExistsYet()
         {
             Play.Start();

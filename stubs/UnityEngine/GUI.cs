@@ -1,5 +1,6 @@
-// Stand-in for the engine's immediate-mode GUI. Each GUILayout control adds one line of text to
-// what the window shows this frame. Between frames the game's part acts as the user: Click
+// Stand-in for the engine's immediate-mode GUI. GUI.Window keeps the window function, which runs
+// at the end of the frame's GUI pass, as in the engine. Each GUILayout control adds one line of
+// text to what the window shows this frame. Between frames the game's part acts as the user: Click
 // presses a button, a toggle or a grid cell by its text, and SetSlider moves the slider that
 // follows a label starting with the given text.
 using System.Collections.Generic;
@@ -20,6 +21,7 @@ namespace UnityEngine
         private static List<string> _shown = new List<string>();
         private static readonly List<string> _clicks = new List<string>();
         private static readonly Dictionary<string, float> _sliders = new Dictionary<string, float>();
+        private static readonly List<System.Action> _windows = new List<System.Action>();
         internal static string LastLabel = "";
 
         /// <summary>
@@ -46,8 +48,11 @@ namespace UnityEngine
 
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
         {
-            Add("== " + text + " ==");
-            func(id);
+            _windows.Add(() =>
+            {
+                Add("== " + text + " ==");
+                func(id);
+            });
             return clientRect;
         }
 
@@ -83,11 +88,16 @@ namespace UnityEngine
         internal static void BeginFrame()
         {
             _drawing = new List<string>();
+            _windows.Clear();
             LastLabel = "";
         }
 
+        /// <summary>
+        /// Runs the window functions kept this frame, then takes the frame's lines.
+        /// </summary>
         internal static void EndFrame()
         {
+            foreach (System.Action window in _windows) window();
             _shown = _drawing;
             _clicks.Clear();
             _sliders.Clear();
