@@ -956,9 +956,10 @@ namespace ProceduralLensFlares
                 bundle.Unload(false);
 
                 // isSupported is false when no subshader can run on this GPU. Returning false
-                // makes Start disable this component.
+                // makes Start disable this component, and the unusable shader is not kept.
                 if (_cachedShader == null || !_cachedShader.isSupported)
                 {
+                    _cachedShader = null;
                     Debug.LogError("[ProceduralLensFlares] Shader missing or unsupported on this GPU.");
                     return false;
                 }

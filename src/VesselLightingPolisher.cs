@@ -876,6 +876,9 @@ namespace ProceduralLensFlares
                 if (mats == null || mats.Length == 0) continue;
 
                 bool isMultiMat = mats.Length > 1;
+                // Cloned slots on one renderer share one array, so each assignment carries every
+                // clone.
+                Material[] clonedMats = null;
 
                 for (int m = 0; m < mats.Length; m++)
                 {
@@ -950,7 +953,7 @@ namespace ProceduralLensFlares
                             // This snapshot is taken at registration, so RestoreEVASlot puts back
                             // the whole array as it was then, not just slot m.
                             Material[] origMats = (Material[])mats.Clone();
-                            Material[] clonedMats = (Material[])mats.Clone();
+                            if (clonedMats == null) clonedMats = (Material[])mats.Clone();
                             clonedMats[m] = cm;
 
                             slot.UsesClonedAdditiveMat = true;

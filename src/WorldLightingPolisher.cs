@@ -1539,8 +1539,8 @@ namespace ProceduralLensFlares
             List<int> removeKeys = null;
             foreach (KeyValuePair<int, KSCLightHook> kv in _kscHooks)
             {
-                // A renderer that has been destroyed drops its hook. Its replacement bulb and bulb
-                // material are destroyed with it.
+                // A renderer that has been destroyed drops its hook. Its replacement bulb, bulb
+                // material and cloned materials are destroyed with it.
                 if (kv.Value.Renderer == null)
                 {
                     if (kv.Value.ReplacementBulb != null)
@@ -1551,6 +1551,9 @@ namespace ProceduralLensFlares
                     {
                         Destroy(kv.Value.ReplacementMat);
                     }
+                    if (kv.Value.ClonedMats != null)
+                        for (int i = 0; i < kv.Value.ClonedMats.Length; i++)
+                            if (kv.Value.ClonedMats[i] != null) Destroy(kv.Value.ClonedMats[i]);
                     if (removeKeys == null) removeKeys = new List<int>();
                     removeKeys.Add(kv.Key);
                 }

@@ -135,7 +135,7 @@ namespace ProceduralLensFlares.Tests
             Play.Click("Debug");
             Assert.True(Play.Shows("Rwy:1 | Bldgs:0"));
 
-            GameScene.AddRenderer("office_window", s.Site.transform, new Material(Shader.Find("KSP/Emissive/Diffuse")));
+            MeshRenderer office = GameScene.AddRenderer("office_window", s.Site.transform, new Material(Shader.Find("KSP/Emissive/Diffuse")));
             Play.Click("Rescan Scene");
             Play.Frames(1);
             Assert.True(Play.Shows("Rwy:1 | Bldgs:1"));
@@ -146,6 +146,14 @@ namespace ProceduralLensFlares.Tests
             Assert.Contains("Scene=FLIGHT | Body=Kerbin", log);
             Assert.Contains("KSCNight=1.00", log);
             Assert.Contains("SunHooks=1 (AdditiveCapture=True) | ScaledSunRens=1 | Runway=1 | Buildings=1 | Beacons=0", log);
+
+            Material clone = office.sharedMaterial;
+            UnityEngine.Object.Destroy(office.gameObject);
+            Play.Frames(1);
+            Play.Click("Rescan Scene");
+            Play.Frames(1);
+            Assert.True(Play.Shows("Rwy:1 | Bldgs:0"));
+            Assert.True(clone == null);
         }
     }
 }
