@@ -204,7 +204,7 @@ namespace ProceduralLensFlares
             _material.SetFloat(ID_GhostThresholdBoost, _controller.GhostThresholdBoost);
             _material.SetFloat(ID_GhostSize, _controller.GhostSize);
             _material.SetFloat(ID_GhostAspect, _controller.GhostAspect);
-            _material.SetFloat(ID_GhostBlades, (float)_controller.GhostBlades);
+            _material.SetFloat(ID_GhostBlades, _controller.GhostBlades);
             _material.SetFloat(ID_GhostRing, _controller.GhostRing);
             _material.SetFloat(ID_GhostCrispness, _controller.GhostCrispness);
 

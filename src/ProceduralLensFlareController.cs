@@ -32,7 +32,7 @@ namespace ProceduralLensFlares
         }
 
         // ------------------------------------------------------------------
-        // INSPECTOR / RUNTIME PIPELINE SLIDERS
+        // SETTINGS
         // ------------------------------------------------------------------
         public bool EffectEnabled = true;
         /// <summary>
@@ -121,7 +121,7 @@ namespace ProceduralLensFlares
         public bool BoostEVAHelmetLights = true;
         public float EVAHelmetHDRBoost = 8.0f;
 
-        // Master scaling ONLY
+        // Master flare gain
         public float MasterIntensity = 1.0f;
 
         /// <summary>
@@ -366,7 +366,7 @@ namespace ProceduralLensFlares
         }
 
         // ------------------------------------------------------------------
-        // STRICT 6-TAB TOOLBAR-DRIVEN ORGANIZED MENU UI LAYOUT
+        // TOOLBAR BUTTON AND WINDOW
         // ------------------------------------------------------------------
         private void SetGuiVisible(bool visible)
         {
@@ -791,8 +791,8 @@ namespace ProceduralLensFlares
                 // Assumes the six GhostPreset values are 0..5 in the order of the Ghosts tab
                 // buttons. The individual ghost fields are read after this, so values edited in
                 // the file win over the preset's own.
-                int ep = Mathf.Clamp(ReadInt(node, "ActiveGhostPreset", (int)ActiveGhostPreset), 0, 5);
-                ActiveGhostPreset = (GhostPreset)ep;
+                int presetIndex = Mathf.Clamp(ReadInt(node, "ActiveGhostPreset", (int)ActiveGhostPreset), (int)GhostPreset.Off, (int)GhostPreset.HaloRing);
+                ActiveGhostPreset = (GhostPreset)presetIndex;
                 GhostIntensity = ReadFloat(node, "GhostIntensity", GhostIntensity);
                 GhostDispersal = ReadFloat(node, "GhostDispersal", GhostDispersal);
                 ChromaticDistortion = ReadFloat(node, "ChromaticDistortion", ChromaticDistortion);
