@@ -372,7 +372,7 @@ namespace ProceduralLensFlares
                         if (refIntensity < 0.05f) refIntensity = 1.0f; // Safety fallback
                         h.RefIntensities.Add(refIntensity);
 
-                        // Phase A: Track authentic stock prefab Light.flare components
+                        // Track authentic stock prefab Light.flare components
                         if (l.flare != null && !ContainsStockLightFlare(h.StockFlares, l))
                         {
                             h.StockFlares.Add(new StockLightFlareRef
@@ -513,7 +513,7 @@ namespace ProceduralLensFlares
                 }
             }
 
-            // Phase A: Stock part lamp/backblast Renderer flares (only on NON-engine vessel light parts!)
+            // Stock part lamp/backblast Renderer flares (only on NON-engine vessel light parts!)
             if (!isEngineOrThruster)
             {
                 // Lens renderers are collected before this pass so they can be excluded. Otherwise
@@ -803,13 +803,13 @@ namespace ProceduralLensFlares
             bool hasSpotLights = false;
             for (int l = 0; l < childLights.Length; l++)
             {
-                Light l0 = childLights[l];
-                if (l0 == null) continue;
+                Light childLight = childLights[l];
+                if (childLight == null) continue;
 
-                if (l0.type == LightType.Spot)
+                if (childLight.type == LightType.Spot)
                 {
                     hasSpotLights = true;
-                    if (!h.SpotLights.Contains(l0)) h.SpotLights.Add(l0);
+                    if (!h.SpotLights.Contains(childLight)) h.SpotLights.Add(childLight);
                 }
             }
 
@@ -821,12 +821,12 @@ namespace ProceduralLensFlares
                 // is then taken as a headlamp.
                 for (int l = 0; l < childLights.Length; l++)
                 {
-                    Light l0 = childLights[l];
-                    if (l0 == null || l0.type == LightType.Directional) continue;
-                    string rel = GetRelativePath(l0.transform, part.transform);
-                    if (ContainsAny(rel, "head", "helmet", "lamp", "light", "flare") && !h.SpotLights.Contains(l0))
+                    Light childLight = childLights[l];
+                    if (childLight == null || childLight.type == LightType.Directional) continue;
+                    string rel = GetRelativePath(childLight.transform, part.transform);
+                    if (ContainsAny(rel, "head", "helmet", "lamp", "light", "flare") && !h.SpotLights.Contains(childLight))
                     {
-                        h.SpotLights.Add(l0);
+                        h.SpotLights.Add(childLight);
                     }
                 }
             }
@@ -835,12 +835,12 @@ namespace ProceduralLensFlares
             List<Transform> affectedRoots = new List<Transform>();
             for (int i = 0; i < h.SpotLights.Count; i++)
             {
-                Light l0 = h.SpotLights[i];
+                Light spotLight = h.SpotLights[i];
                 // The part root is excluded, because every renderer on the kerbal lies under it
                 // and would count as headlamp-affected.
-                if (l0 != null && l0.transform != part.transform && !affectedRoots.Contains(l0.transform))
+                if (spotLight != null && spotLight.transform != part.transform && !affectedRoots.Contains(spotLight.transform))
                 {
-                    affectedRoots.Add(l0.transform);
+                    affectedRoots.Add(spotLight.transform);
                 }
             }
 
@@ -1032,37 +1032,38 @@ namespace ProceduralLensFlares
             float bn = b / maxC;
             float minC = Mathf.Min(rn, Mathf.Min(gn, bn));
 
-            // killDetail: 1.0 = richly saturated hue (red/green/cyan/magenta/amber), 0.0 = pure neutral/white
-            float killDetail = Mathf.Clamp01(1.0f - minC);
+            // saturation: 1.0 = richly saturated hue (red/green/cyan/magenta/amber), 0.0 = pure neutral/white
+            float saturation = Mathf.Clamp01(1.0f - minC);
 
             // 2. Rec. 709 luminance
             float lum = 0.2126f * rn + 0.7152f * gn + 0.0722f * bn;
 
             // 3. Combined power, softened above 1.0 for saturated hues
-            float cpf = liveFactor * maxC * hdrBoost;
-            // The exponent drops below 1 only for saturated hues, and it is only applied when cpf
-            // > 1. Values of 1 or less pass through linearly, so dim lights are never brightened
-            // by it.
-            float powerExponent = Mathf.Lerp(1.0f, 0.95f, killDetail);
-            float cubicPower = cpf > 1.0f ? Mathf.Pow(cpf, powerExponent) : cpf;
+            float combinedPower = liveFactor * maxC * hdrBoost;
+            // The exponent drops below 1 only for saturated hues, and it is only applied when
+            // combinedPower > 1. Values of 1 or less pass through linearly, so dim lights are never
+            // brightened by it.
+            float powerExponent = Mathf.Lerp(1.0f, 0.95f, saturation);
+            float softenedPower = combinedPower > 1.0f ? Mathf.Pow(combinedPower, powerExponent) : combinedPower;
 
             // 4. Luminance-dependent overbright compensation for saturated hues
             float overbrightSaturated = 0.5f + 0.62f * lum;
             // Worked example with liveColor (1, 0.5, 0), liveFactor 1 and hdrBoost 3. The
-            // normalized chroma is (1, 0.5, 0), so minC is 0 and killDetail is 1. lum is 0.570 and
-            // cpf is 3. cubicPower is 3^0.95, about 2.84. overbrightSaturated is 0.854, so the
-            // shutter is 1 / 0.868, about 1.152, and emissivePower is about 3.27. For a white
-            // light, killDetail is 0, so this is simply cpf, and the result is (3, 3, 3).
-            float overbrightShutter = 1.0f / Mathf.Lerp(1.0f, overbrightSaturated, killDetail * 0.9f);
+            // normalized chroma is (1, 0.5, 0), so minC is 0 and saturation is 1. lum is 0.570 and
+            // combinedPower is 3. softenedPower is 3^0.95, about 2.84. overbrightSaturated is
+            // 0.854, so the shutter is 1 / 0.868, about 1.152, and emissivePower is about 3.27. For
+            // a white light, saturation is 0, so this is simply combinedPower, and the result is
+            // (3, 3, 3).
+            float overbrightShutter = 1.0f / Mathf.Lerp(1.0f, overbrightSaturated, saturation * 0.9f);
 
-            float emissivePower = cubicPower * overbrightShutter;
+            float emissivePower = softenedPower * overbrightShutter;
 
             // 5. White-hot blend above 1.0
             float portion = Mathf.Max(0f, emissivePower - 1.0f);
             // portion / (portion + 4.5) rises towards 1 but never reaches it, so at most 24% of a
             // saturated hue is pulled toward white. In the orange example, portion 2.27 gives
             // finalChroma 0.080 and an output of about (3.27, 1.77, 0.26).
-            float finalChroma = portion / (portion + 4.5f) * 0.24f * killDetail;
+            float finalChroma = portion / (portion + 4.5f) * 0.24f * saturation;
 
             float outR = Mathf.Lerp(rn, 1.0f, finalChroma);
             float outG = Mathf.Lerp(gn, 1.0f, finalChroma);
@@ -1084,7 +1085,7 @@ namespace ProceduralLensFlares
                 LightPartHook h = kv.Value;
                 if (h.Part == null || h.ModuleLight == null) continue;
 
-                // --- PHASE A & B: Stock & Waterfall Flare Suppression on Vessel Parts ---
+                // --- Stock & Waterfall Flare Suppression on Vessel Parts ---
                 
                 // 1. Suppress Waterfall Renderers
                 for (int wi = 0; wi < h.WaterfallFlares.Count; wi++)
@@ -1171,7 +1172,7 @@ namespace ProceduralLensFlares
                     }
                 }
 
-                // --- PHASE C: Dynamic Lens Emissive Gating ---
+                // --- Dynamic Lens Emissive Gating ---
                 if (!isHdrOn)
                 {
                     // Turning the HDR option off restores lenses once. After that, this part's
