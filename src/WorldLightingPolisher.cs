@@ -241,7 +241,7 @@ namespace ProceduralLensFlares
             return _fallbackFullscreenQuad;
         }
 
-        // ReflectFlare: cached FieldInfo handles for the private fields we read every frame.
+        // Cached FieldInfo handles for the private fields we read every frame.
         // Resolved once per distinct Type — avoids repeated GetField() string lookups in the draw loop.
         private static Type _cachedSunFlareType;
         private static FieldInfo _fiSF_FlareRendering;
@@ -653,7 +653,7 @@ namespace ProceduralLensFlares
                 float haloScale = Mathf.Min(0.95f, coreGain * 0.22f) * haloInt;
 
                 bool spikesEnabled = spikeCount > 0 && spikeInt > 0.001f;
-                float rotRad = spikeAngle * (float)(Math.PI / 180.0);
+                float rotRad = spikeAngle * Mathf.Deg2Rad;
                 // Each spike owns a sector of 2π/N radians, and its axis sits at the sector's
                 // midpoint. With N=4 and no rotation, spikes land at 45°, 135°, 225° and 315°.
                 // When spikes are off, sectorStep is set to π only so the modulo below never
@@ -1475,8 +1475,8 @@ namespace ProceduralLensFlares
                     // When the HDR path is active, the flare and spikes slots get the clear
                     // texture, so the material draws no sun sprite. The generated textures remain
                     // available through FillActiveSunDrawEntries.
-                    Texture overrideFlare  = isHDR ? clearTex : (Texture)_sunCoreTex;
-                    Texture overrideSpikes = isHDR ? clearTex : (Texture)_sunSpikesTex;
+                    Texture overrideFlare  = isHDR ? clearTex : _sunCoreTex;
+                    Texture overrideSpikes = isHDR ? clearTex : _sunSpikesTex;
 
                     if (!string.IsNullOrEmpty(h.SpikesProp) && overrideSpikes != null)
                         h.Mat.SetTexture(h.SpikesProp, overrideSpikes);
@@ -1520,15 +1520,15 @@ namespace ProceduralLensFlares
             // A slot whose original never resolved gets the clear texture rather than keeping a
             // generated one. Restoring therefore always removes the replacement sprites.
             if (!string.IsNullOrEmpty(h.SpikesProp))
-                h.Mat.SetTexture(h.SpikesProp, h.OrigSpikes != null ? h.OrigSpikes : (Texture)clearTex);
+                h.Mat.SetTexture(h.SpikesProp, h.OrigSpikes != null ? h.OrigSpikes : clearTex);
             if (!string.IsNullOrEmpty(h.FlareProp))
-                h.Mat.SetTexture(h.FlareProp, h.OrigFlare != null ? h.OrigFlare : (Texture)clearTex);
+                h.Mat.SetTexture(h.FlareProp, h.OrigFlare != null ? h.OrigFlare : clearTex);
             if (!string.IsNullOrEmpty(h.Ghost1Prop))
-                h.Mat.SetTexture(h.Ghost1Prop, h.OrigGhost1 != null ? h.OrigGhost1 : (Texture)clearTex);
+                h.Mat.SetTexture(h.Ghost1Prop, h.OrigGhost1 != null ? h.OrigGhost1 : clearTex);
             if (!string.IsNullOrEmpty(h.Ghost2Prop))
-                h.Mat.SetTexture(h.Ghost2Prop, h.OrigGhost2 != null ? h.OrigGhost2 : (Texture)clearTex);
+                h.Mat.SetTexture(h.Ghost2Prop, h.OrigGhost2 != null ? h.OrigGhost2 : clearTex);
             if (!string.IsNullOrEmpty(h.Ghost3Prop))
-                h.Mat.SetTexture(h.Ghost3Prop, h.OrigGhost3 != null ? h.OrigGhost3 : (Texture)clearTex);
+                h.Mat.SetTexture(h.Ghost3Prop, h.OrigGhost3 != null ? h.OrigGhost3 : clearTex);
 
             // A flareColor that was absent or near zero when hooked is never written back.
             if (h.HasFlareColor) h.Mat.SetVector("flareColor", h.OrigFlareColor);
@@ -1710,11 +1710,11 @@ namespace ProceduralLensFlares
             // A sprite sub-object may share the same renderer object as a beacon mesh,
             // so we accumulate IsSprite / IsEmissive flags across every slot.
             bool isSprite = false;
-            bool isEmissive = false;
+            bool hasLightSlot = false;
             bool isParticlesAdditive = false;
             bool isMaskedOrBillboard = false;
             bool isFlareSprite = false;
-            bool hasEm = false;
+            bool hasEmissiveSlot = false;
 
             for (int si = 0; si < mats.Length; si++)
             {
@@ -1738,13 +1738,12 @@ namespace ProceduralLensFlares
                 bool slotSprite   = IsMaterialSprite(slot, objName);
                 bool slotEmissive = IsMaterialEmissive(slot);
 
-                // isEmissive here means any slot is a light, sprite or emissive. Additive, masked
-                // and flare-sprite flags only count on such slots.
+                // Additive, masked and flare-sprite flags only count on sprite or emissive slots.
                 if (slotSprite || slotEmissive)
                 {
-                    isEmissive = true;
+                    hasLightSlot = true;
                     if (slotSprite)  isSprite = true;
-                    if (slotEmissive) hasEm   = true;
+                    if (slotEmissive) hasEmissiveSlot = true;
                     if (slotAdditive)        isParticlesAdditive = true;
                     if (slotMasked)          isMaskedOrBillboard = true;
                     if (slotFlareSprite)     isFlareSprite = true;
@@ -1753,14 +1752,14 @@ namespace ProceduralLensFlares
 
             // Renderers with no sprite or emissive slot are never hooked. The scan checks them
             // again each time because they never enter the dictionary.
-            if (!isEmissive) return;
+            if (!hasLightSlot) return;
 
             KSCLightHook hook = new KSCLightHook
             {
                 Renderer            = ren,
                 IsSpriteShader      = isSprite,
                 IsParticlesAdditive = isParticlesAdditive,
-                HasEmissiveSlot     = hasEm,
+                HasEmissiveSlot     = hasEmissiveSlot,
                 OrigRendererEnabled = ren.enabled,
                 OrigSharedMats      = mats,
                 ClonedMats          = new Material[mats.Length],
@@ -1790,21 +1789,21 @@ namespace ProceduralLensFlares
             string primaryTexName = primaryTex != null ? (primaryTex.name ?? "") : "";
 
             // The flare_wide_01 variant is the runway-end flare.
-            bool isFlareWideVariant =
+            bool isRunwayEndFlareVariant =
                 ContainsAny(objName, "flare_wide_01") ||
                 ContainsAny(primaryTexName, "flare_wide_01");
 
             // The other flare_wide variants are always treated as beacon flares.
-            bool isScattererGhostLike =
+            bool isBeaconFlareVariant =
                 ContainsAny(objName, "flare_wide_02", "flare_wide_03") ||
                 ContainsAny(primaryTexName, "flare_wide_02", "flare_wide_03");
 
             // Beacon flares are classified first, so they win over every runway role. Masked or
             // flare sprites outside runway and airfield hierarchies become beacons unless they are
             // the flare_wide_01 variant.
-            bool isBeaconFlare = isScattererGhostLike ||
-                (isMaskedOrBillboard && !isFlareWideVariant) ||
-                (!parentIsRunway && !parentIsAirfield && isFlareSprite && !isFlareWideVariant);
+            bool isBeaconFlare = isBeaconFlareVariant ||
+                (isMaskedOrBillboard && !isRunwayEndFlareVariant) ||
+                (!parentIsRunway && !parentIsAirfield && isFlareSprite && !isRunwayEndFlareVariant);
 
             // Runway end lights must not be sprites. They only take the RunwayEnd role under a
             // runway or airfield hierarchy.
@@ -1833,7 +1832,7 @@ namespace ProceduralLensFlares
                                            _controller.KSCBeaconColor,
                                            out hook.ReplacementBulb, out hook.ReplacementMat);
             }
-            else if ((parentIsRunway || parentIsAirfield) && (isFlareWideVariant || isFlareSprite))
+            else if ((parentIsRunway || parentIsAirfield) && (isRunwayEndFlareVariant || isFlareSprite))
             {
                 // Runway-end flares get no bulb. They are only switched off or left as they were
                 // in ApplyKSCOverrides.
@@ -1994,7 +1993,7 @@ namespace ProceduralLensFlares
             // When the overhaul is off, every hook is restored. LateUpdate only calls this then
             // after a dirty mark.
             bool shouldOverride = _controller != null && _controller.OverhaulKSCLights;
-            bool replaceBeam = _controller != null && _controller.ReplaceKSCBeaconFlares;
+            bool replaceFlares = _controller != null && _controller.ReplaceKSCBeaconFlares;
             Color beaconCol = _controller.KSCBeaconColor;
 
             Texture2D clearTex = EnsureClearTexture();
@@ -2015,7 +2014,7 @@ namespace ProceduralLensFlares
                     {
                         // In replace mode runway-end flares are hidden day and night. Otherwise
                         // they return to their original enabled state.
-                        bool shouldEnable = !replaceBeam && h.OrigRendererEnabled;
+                        bool shouldEnable = !replaceFlares && h.OrigRendererEnabled;
                         if (h.Renderer.enabled != shouldEnable)
                             h.Renderer.enabled = shouldEnable;
                     }
@@ -2026,7 +2025,7 @@ namespace ProceduralLensFlares
 
                         if (h.Role == KSCLightRole.KSCBeaconFlare)
                         {
-                            if (replaceBeam)
+                            if (replaceFlares)
                             {
                                 if (h.Renderer.enabled) h.Renderer.enabled = false;
                                 if (h.ReplacementBulb != null && h.ReplacementMat != null)
@@ -2065,19 +2064,19 @@ namespace ProceduralLensFlares
                         else if (h.Role == KSCLightRole.RunwayEdge)
                         {
                             // In replace mode, edge lights with an emissive slot are driven through that slot.
-                            bool isKerbalRunwayEdge = replaceBeam && h.HasEmissiveSlot;
+                            bool isEmissiveDrivenEdge = replaceFlares && h.HasEmissiveSlot;
 
                             // By day, edge lights use their original materials unless they are
                             // driven through the emissive slot in replace mode. Those stay on
                             // clones with black emission.
-                            if (!hasNight && !isKerbalRunwayEdge)
+                            if (!hasNight && !isEmissiveDrivenEdge)
                             {
                                 EnsureOrigMaterialsAssigned(h);
                             }
                             else
                             {
                                 EnsureClonedMaterialsAssigned(h);
-                                if (isKerbalRunwayEdge)
+                                if (isEmissiveDrivenEdge)
                                 {
                                     // Drive _EmissiveColor via color × HDR scale.
                                     // Mask sprite shader to zero so the texture glow is not double-drawn.
