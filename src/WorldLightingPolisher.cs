@@ -1543,17 +1543,7 @@ namespace ProceduralLensFlares
                 // material and cloned materials are destroyed with it.
                 if (kv.Value.Renderer == null)
                 {
-                    if (kv.Value.ReplacementBulb != null)
-                    {
-                        Destroy(kv.Value.ReplacementBulb);
-                    }
-                    if (kv.Value.ReplacementMat != null)
-                    {
-                        Destroy(kv.Value.ReplacementMat);
-                    }
-                    if (kv.Value.ClonedMats != null)
-                        for (int i = 0; i < kv.Value.ClonedMats.Length; i++)
-                            if (kv.Value.ClonedMats[i] != null) Destroy(kv.Value.ClonedMats[i]);
+                    DestroyKSCHookObjects(kv.Value);
                     if (removeKeys == null) removeKeys = new List<int>();
                     removeKeys.Add(kv.Key);
                 }
@@ -2299,6 +2289,19 @@ namespace ProceduralLensFlares
             if (h.OrigSharedMats != null) h.Renderer.sharedMaterials = h.OrigSharedMats;
         }
 
+        /// <summary>
+        /// Destroys what the hook made: the replacement bulb, its material and the cloned
+        /// materials.
+        /// </summary>
+        private static void DestroyKSCHookObjects(KSCLightHook h)
+        {
+            if (h.ReplacementBulb != null) Destroy(h.ReplacementBulb);
+            if (h.ReplacementMat  != null) Destroy(h.ReplacementMat);
+            if (h.ClonedMats      != null)
+                for (int i = 0; i < h.ClonedMats.Length; i++)
+                    if (h.ClonedMats[i] != null) Destroy(h.ClonedMats[i]);
+        }
+
         private void RecountHooks()
         {
             int run = 0, bld = 0, bcn = 0;
@@ -2438,11 +2441,7 @@ namespace ProceduralLensFlares
                 // Each renderer is given back its original materials before its clones are
                 // destroyed, so no renderer keeps a destroyed material.
                 RestoreKSCHook(h);
-                if (h.ReplacementBulb != null) Destroy(h.ReplacementBulb);
-                if (h.ReplacementMat  != null) Destroy(h.ReplacementMat);
-                if (h.ClonedMats      != null)
-                    for (int i = 0; i < h.ClonedMats.Length; i++)
-                        if (h.ClonedMats[i] != null) Destroy(h.ClonedMats[i]);
+                DestroyKSCHookObjects(h);
             }
             _kscHooks.Clear();
 
